@@ -20,6 +20,7 @@ namespace NX_Azure
         public string nxCloudStorageContainerName_NXOTA_Firmware_Uploader_App { get; set; } = "nxota-firmware-uploader-app";
         public string nxCloudStorageContainerName_NXSessionDownloaderApp { get; set; } = "nxsessiondownloaderapp";
         public string nxCloudStorageContainerName_NXSessions { get; set; } = "nxsessions";
+        public string nxCloudStorageBlobEndpoint { get; set; } = null; //set to use another blob endpoint, e.g. the storage emulator
 
         CloudStorageAccount nxCloudStorageAccount { get; set; }
 
@@ -44,7 +45,10 @@ namespace NX_Azure
         public bool NX_Cloud_ConnectStorageAccount()
         {
             // Create instances for Cloud Account
-            nxCloudStorageAccount = new CloudStorageAccount(new StorageCredentials(nxCloudStorageAccountName, nxCloudStorageAccessKey), useHttps: true);
+            if (nxCloudStorageBlobEndpoint != null)
+                nxCloudStorageAccount = new CloudStorageAccount(new StorageCredentials(nxCloudStorageAccountName, nxCloudStorageAccessKey), new Uri(nxCloudStorageBlobEndpoint), null, null, null);
+            else
+                nxCloudStorageAccount = new CloudStorageAccount(new StorageCredentials(nxCloudStorageAccountName, nxCloudStorageAccessKey), useHttps: true);
 
             if (nxCloudStorageAccount != null) return true;
             else return false;
@@ -70,6 +74,10 @@ namespace NX_Azure
             catch (PingException)
             {
                 // Discard PingExceptions and return false;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                // Mono throws a failed name lookup as a SocketException: discard it as well and return false;
             }
             finally
             {
