@@ -39,7 +39,11 @@ namespace NX_Azure
 
             string msiFilename = null;
             DateTime versionDate = default(DateTime);
-            nxAzure.NXGet_Latest_NXView_MSI_Filename(ref msiFilename, ref versionDate);
+            if (!nxAzure.NXGet_Latest_NXView_MSI_Filename(ref msiFilename, ref versionDate))
+            {
+                Console.WriteLine("No installer in " + container.Name);
+                return;
+            }
             Console.WriteLine("Latest: " + msiFilename + " of " + versionDate.ToString("yyyy-MM-dd"));
 
             Directory.CreateDirectory(nxDownLoadFolderPath);
@@ -48,6 +52,7 @@ namespace NX_Azure
             ManualResetEvent downloadComplete = new ManualResetEvent(false);
             nxAzure.NXAzureBlobDownloadEvent += (sender, e) => Console.WriteLine("Downloaded " + e.dlPercentComplete.ToString("0.0") + "%");
             nxAzure.NXAzureBlobDownloadComplete_Event += (sender, e) => downloadComplete.Set();
+            nxAzure.NXAzureBlobDownloadError_Event += (sender, e) => { Console.WriteLine("Download failed: " + e.GetException().Message); Environment.Exit(1); };
             nxAzure.NXAzure_BlockBlob_Download_Async(container.Name, msiFilename, nxDownLoadFolderPath);
             downloadComplete.WaitOne();
             Console.WriteLine("Download complete");

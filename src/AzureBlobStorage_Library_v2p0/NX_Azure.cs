@@ -32,6 +32,7 @@ namespace NX_Azure
 
         public event NXAzureBlobDownloadEventHandler NXAzureBlobDownloadEvent;
         public event NXAzureBlobDownloadComplete_EventHandler NXAzureBlobDownloadComplete_Event;
+        public event ErrorEventHandler NXAzureBlobDownloadError_Event; //signals an error that stopped the download thread
 
         //Threading related settings and variables
         /*******************************************************************************************************/
@@ -104,7 +105,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, false);
             filelist = new List<string>();
@@ -122,7 +123,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXOTA_Firmware_Uploader_App);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, false);
             filelist = new List<string>();
@@ -140,7 +141,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXView);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, false);
             filelist = new List<string>();
@@ -158,7 +159,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXConcurrentDownloader);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, false);
             filelist = new List<string>();
@@ -176,7 +177,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXSessionDownloaderApp);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, false);
             filelist = new List<string>();
@@ -194,7 +195,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXSessions);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             var filesInContainer = container.ListBlobs(null, useFlatBlobListing);
             filelist = new List<string>();
@@ -317,6 +318,7 @@ namespace NX_Azure
             //Latest Exporter version of REsult in Cloud Repo
             int idx_latest = 0;
             msiFilename = msioFilenamesList[idx_latest];
+            newFileFoundFlag = true; //Files found in Cloud Repo, the latest of them is picked below
             for (int i = 0; i < msioFilenamesList.Count; i++)
             {
                 if (msioFilenames_DateTimeVersion_List[i].Ticks > msioFilenames_DateTimeVersion_List[idx_latest].Ticks)
@@ -360,9 +362,20 @@ namespace NX_Azure
             filenameToDownLoad = _filenameToDownLoad;
             nxDownLoadFolderPath = _downLoadPath;
             nxCloudStorageFolderToAccess = _nxCloudStorageFolderToAccess;
+            isUserCanceled_DownloadOperation = false;
 
-            // Threading Related..
-            System.Threading.ThreadStart nxQueueLaunchRef = DownloadRange_Async;
+            // Threading Related.. an error on the download thread is signalled to subscriptions instead of ending the process
+            System.Threading.ThreadStart nxQueueLaunchRef = () =>
+            {
+                try
+                {
+                    DownloadRange_Async();
+                }
+                catch (Exception ex)
+                {
+                    NXAzureBlobDownloadError_Event?.Invoke(this, new ErrorEventArgs(ex));
+                }
+            };
             nxDownloadThread = new System.Threading.Thread(nxQueueLaunchRef);
             nxDownloadThread.Start();
         }
@@ -374,7 +387,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageFolderToAccess);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             // Get a reference to the blob to download.
             CloudBlockBlob blob = container.GetBlockBlobReference(filenameToDownLoad);
@@ -459,7 +472,7 @@ namespace NX_Azure
 
             // Create a container for organizing blobs within the storage account.
             CloudBlobContainer container = blobClient.GetContainerReference(nxCloudStorageContainerName_NXView);
-            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+            container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off });
 
             CloudBlockBlob blob = container.GetBlockBlobReference(filenameToDownLoad);
             blob.DownloadToFile(downLoadPath, System.IO.FileMode.Create);

@@ -63,9 +63,9 @@ namespace NX_Azure.Tests
         }
 
         [Fact]
-        public void FileList_nxView_ListsTheContainersBlobs()
+        public void FileList_nxView_ListsTheContainersBlobsAndKeepsThemPrivate()
         {
-            NXHostContainer("nxview-list", "nxview_v20.1.2.zip", "nxview_v20.3.15.zip");
+            CloudBlobContainer container = NXHostContainer("nxview-list", "nxview_v20.1.2.zip", "nxview_v20.3.15.zip");
             NX_Azure nxAzure = NXConnect();
             nxAzure.nxCloudStorageContainerName_NXView = "nxview-list";
 
@@ -73,6 +73,7 @@ namespace NX_Azure.Tests
             nxAzure.NX_Get_FileList_nxView(ref filelist);
 
             Assert.Equal(new[] { "nxview_v20.1.2.zip", "nxview_v20.3.15.zip" }, filelist);
+            Assert.Equal(BlobContainerPublicAccessType.Off, container.GetPermissions().PublicAccess);
         }
 
         [Fact]
@@ -103,6 +104,11 @@ namespace NX_Azure.Tests
             Assert.Equal("nxview_v20.3.15.zip", msiFilename);
             Assert.Equal(new DateTime(2020, 3, 15), versionDate);
 
+            NXHostContainer("nxview-one", "nxview_v20.3.15.zip");
+            nxAzure.nxCloudStorageContainerName_NXView = "nxview-one";
+            Assert.True(nxAzure.NXGet_Latest_NXView_MSI_Filename(ref msiFilename, ref versionDate));
+            Assert.Equal("nxview_v20.3.15.zip", msiFilename);
+
             NXHostContainer("nxview-empty");
             nxAzure.nxCloudStorageContainerName_NXView = "nxview-empty";
             Assert.False(nxAzure.NXGet_Latest_NXView_MSI_Filename(ref msiFilename, ref versionDate));
@@ -131,7 +137,25 @@ namespace NX_Azure.Tests
         }
 
         [Fact]
-        public void BlockBlob_Download_Async_UserCancel_StopsWithoutCompletion()
+        public void BlockBlob_Download_Async_MissingBlob_SignalsTheErrorWithoutCompletion()
+        {
+            NXHostContainer("nxview-missing");
+            NX_Azure nxAzure = NXConnect();
+            Exception downloadError = null;
+            ManualResetEvent failed = new ManualResetEvent(false);
+            bool completed = false;
+            nxAzure.NXAzureBlobDownloadError_Event += (sender, e) => { downloadError = e.GetException(); failed.Set(); };
+            nxAzure.NXAzureBlobDownloadComplete_Event += (sender, e) => completed = true;
+
+            nxAzure.NXAzure_BlockBlob_Download_Async("nxview-missing", "nxview_v20.3.15.zip", NXTempFolder());
+
+            Assert.True(failed.WaitOne(60000));
+            Assert.IsType<StorageException>(downloadError);
+            Assert.False(completed);
+        }
+
+        [Fact]
+        public void BlockBlob_Download_Async_UserCancel_StopsWithoutCompletionUntilStartedAgain()
         {
             byte[] blobBytes = new byte[5 * 1024 * 1024];
             NXHostContainer("nxview-cancel").GetBlockBlobReference("nxview_v20.3.15.zip").UploadFromByteArray(blobBytes, 0, blobBytes.Length);
@@ -139,7 +163,8 @@ namespace NX_Azure.Tests
             int progressCount = 0;
             ManualResetEvent progressed = new ManualResetEvent(false);
             bool completed = false;
-            nxAzure.NXAzureBlobDownloadEvent += (sender, e) => { progressCount++; nxAzure.isUserCanceled_DownloadOperation = true; progressed.Set(); };
+            NX_Azure.NXAzureBlobDownloadEventHandler cancelOnProgress = (sender, e) => { progressCount++; nxAzure.isUserCanceled_DownloadOperation = true; progressed.Set(); };
+            nxAzure.NXAzureBlobDownloadEvent += cancelOnProgress;
             nxAzure.NXAzureBlobDownloadComplete_Event += (sender, e) => completed = true;
 
             nxAzure.NXAzure_BlockBlob_Download_Async("nxview-cancel", "nxview_v20.3.15.zip", NXTempFolder());
@@ -148,6 +173,12 @@ namespace NX_Azure.Tests
             Thread.Sleep(2000);
             Assert.Equal(1, progressCount);
             Assert.False(completed);
+
+            ManualResetEvent completedAgain = new ManualResetEvent(false);
+            nxAzure.NXAzureBlobDownloadEvent -= cancelOnProgress;
+            nxAzure.NXAzureBlobDownloadComplete_Event += (sender, e) => completedAgain.Set();
+            nxAzure.NXAzure_BlockBlob_Download_Async("nxview-cancel", "nxview_v20.3.15.zip", NXTempFolder());
+            Assert.True(completedAgain.WaitOne(60000));
         }
 
         [Fact]
