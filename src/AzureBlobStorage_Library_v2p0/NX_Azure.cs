@@ -290,46 +290,46 @@ namespace NX_Azure
         {
             bool newFileFoundFlag = false; //default no new file was found bc there might be no files in repository...
 
-            List<string> msioFilenamesList = new List<string>();
-            List<DateTime> msioFilenames_DateTimeVersion_List = new List<DateTime>();
+            List<string> msiFilenamesList = new List<string>();
+            List<DateTime> msiFilenames_DateTimeVersion_List = new List<DateTime>();
 
             if (filelist.Count == 0) return false;
 
-            foreach (string msioFilename in filelist)
+            foreach (string cloudFilename in filelist)
             {
-                string stripExporterUpdaterVersionAll = System.IO.Path.GetFileNameWithoutExtension(msioFilename.ToString());
+                string appNameAndVersion = System.IO.Path.GetFileNameWithoutExtension(cloudFilename);
 
-                string[] splitApp1VersionandVersionAll = stripExporterUpdaterVersionAll.Split('_');
-                int idxV = splitApp1VersionandVersionAll.Length - 1;
+                string[] splitAppNameAndVersion = appNameAndVersion.Split('_');
+                int idxV = splitAppNameAndVersion.Length - 1;
 
-                string[] splitExporterVersion = splitApp1VersionandVersionAll[idxV].Split('.');
+                string[] splitVersion = splitAppNameAndVersion[idxV].Split('.');
 
-                string yearVers = splitExporterVersion[0].Remove(0, 1);
-                string monthVers = splitExporterVersion[1];
-                string dayVers = splitExporterVersion[2];
+                string yearVers = splitVersion[0].Remove(0, 1);
+                string monthVers = splitVersion[1];
+                string dayVers = splitVersion[2];
 
-                DateTime _msioFilenames_DateTimeVersion = new DateTime(2000 + int.Parse(yearVers), int.Parse(monthVers), int.Parse(dayVers));
+                DateTime _msiFilename_DateTimeVersion = new DateTime(2000 + int.Parse(yearVers), int.Parse(monthVers), int.Parse(dayVers));
 
                 //Gets back ALL Azure Cloud MSI exporter versions...
-                msioFilenamesList.Add(msioFilename.ToString());
-                msioFilenames_DateTimeVersion_List.Add(_msioFilenames_DateTimeVersion);
+                msiFilenamesList.Add(cloudFilename);
+                msiFilenames_DateTimeVersion_List.Add(_msiFilename_DateTimeVersion);
             }
 
             //Latest Exporter version of REsult in Cloud Repo
             int idx_latest = 0;
-            msiFilename = msioFilenamesList[idx_latest];
+            msiFilename = msiFilenamesList[idx_latest];
             newFileFoundFlag = true; //Files found in Cloud Repo, the latest of them is picked below
-            for (int i = 0; i < msioFilenamesList.Count; i++)
+            for (int i = 0; i < msiFilenamesList.Count; i++)
             {
-                if (msioFilenames_DateTimeVersion_List[i].Ticks > msioFilenames_DateTimeVersion_List[idx_latest].Ticks)
+                if (msiFilenames_DateTimeVersion_List[i].Ticks > msiFilenames_DateTimeVersion_List[idx_latest].Ticks)
                 {
                     idx_latest = i;
                     newFileFoundFlag = true; //Later Version Found!
                 }
             }
 
-            msiFilename = msioFilenamesList[idx_latest];
-            versionDate = msioFilenames_DateTimeVersion_List[idx_latest];
+            msiFilename = msiFilenamesList[idx_latest];
+            versionDate = msiFilenames_DateTimeVersion_List[idx_latest];
 
             return newFileFoundFlag;
         }
