@@ -394,7 +394,7 @@ namespace NX_Azure
 
             // Need to fetch attributes to be able to get blob properties.
             blob.FetchAttributes();
-            long fileByteLength = blob.Properties.Length;
+            long fileByteLength_Remaining = blob.Properties.Length;
             long fileByteLength_Total = blob.Properties.Length;
 
             long currentPosition = 0;
@@ -406,7 +406,7 @@ namespace NX_Azure
 
             do
             {
-                long fileByteLengthToRead = Math.Min(bufferSize, fileByteLength);
+                long fileByteLengthToRead = Math.Min(bufferSize, fileByteLength_Remaining);
                 Byte[] downloadedBytes = new byte[fileByteLengthToRead];
 
                 // Reset stream position to 0
@@ -426,18 +426,18 @@ namespace NX_Azure
 
                 // Adjust currentOffset and bytes left to read.
                 currentPosition += fileByteLengthToRead;
-                fileByteLength -= fileByteLengthToRead;
+                fileByteLength_Remaining -= fileByteLengthToRead;
 
                 // Progress Bar
                 if (fileByteLength_Total > 0)
                 {
-                    double dlBytesRemaining = Convert.ToDouble(fileByteLength_Total);
-                    double dlBytesTotal = dlBytesRemaining - Convert.ToDouble(fileByteLength);
-                    double dlPercentComplete = dlBytesTotal / dlBytesRemaining * 100;
+                    double dlBytesTotal = fileByteLength_Total;
+                    double dlBytesDownloaded = dlBytesTotal - fileByteLength_Remaining;
+                    double dlPercentComplete = dlBytesDownloaded / dlBytesTotal * 100;
 
                     NXAzureBlobDownloadEvent?.Invoke(this, new NXAzureDownload_EventArgs(dlPercentComplete));
                 }
-            } while (fileByteLength > 0 && !isUserCanceled_DownloadOperation);
+            } while (fileByteLength_Remaining > 0 && !isUserCanceled_DownloadOperation);
 
             // Downloading Complete and not cancelled
             if (!isUserCanceled_DownloadOperation)
