@@ -365,7 +365,7 @@ namespace NX_Azure
             isUserCanceled_DownloadOperation = false;
 
             // Threading Related.. an error on the download thread is signalled to subscriptions instead of ending the process
-            System.Threading.ThreadStart nxQueueLaunchRef = () =>
+            System.Threading.ThreadStart nxDownloadThreadStart = () =>
             {
                 try
                 {
@@ -376,7 +376,7 @@ namespace NX_Azure
                     NXAzureBlobDownloadError_Event?.Invoke(this, new ErrorEventArgs(ex));
                 }
             };
-            nxDownloadThread = new System.Threading.Thread(nxQueueLaunchRef);
+            nxDownloadThread = new System.Threading.Thread(nxDownloadThreadStart);
             nxDownloadThread.Start();
         }
 
