@@ -203,14 +203,11 @@ namespace NX_Azure
             {
                 if (item is CloudBlobDirectory)
                 {
-                    string _dirPrefix = ((CloudBlobDirectory)item).Prefix;
-                    string dirName = _dirPrefix != null ? _dirPrefix : "";
-                    filelist.Add(dirName);
+                    filelist.Add(((CloudBlobDirectory)item).Prefix ?? "");
                 }
                 else if (item is CloudBlockBlob)
                 {
-                    string _filename = ((CloudBlockBlob)item).Name;
-                    filelist.Add(_filename);
+                    filelist.Add(((CloudBlockBlob)item).Name);
                 }
             }
         }
