@@ -343,10 +343,10 @@ namespace NX_Azure
                     System.IO.File.Delete(msiInstallerApp);
                 }
 
-                String[] msiInstallerParentdDirZipFilenames = System.IO.Directory.GetFiles(nxFolderPath_AppData, "*nx*.zip");
-                foreach (var msiInstallerParentdDirZipFilename in msiInstallerParentdDirZipFilenames)
+                String[] msiInstallerZipFilenames = System.IO.Directory.GetFiles(nxFolderPath_AppData, "*nx*.zip");
+                foreach (var msiInstallerZipFilename in msiInstallerZipFilenames)
                 {
-                    System.IO.File.Delete(msiInstallerParentdDirZipFilename);
+                    System.IO.File.Delete(msiInstallerZipFilename);
                 }
             }
             catch (Exception)
